@@ -92,6 +92,8 @@ public static class RecipeUpdates
             for (int i = 0; i < list.Count; i++) if (!seen.Add(list[i].ID)) list.RemoveAt(i--);
         }
         CalcFixes.AddGBFilterMachines();
+        CalcFixes.GBPreferMainOutputRecipes();
+        WriteCatalog();
     }
 
     // Rejects selections that force a context-dependent recipe.
