@@ -68,7 +68,12 @@ namespace DSPCalculator.UI {
             windowIndex = idx;
             // The interstellar assembly button sits right of the speed field; the window ends
             // 85 units after it.
+#if NEWER_CALCULATOR
+            // A later calculator places the button the same way with and without GenesisBook.
+            float buttonX = 415f;
+#else
             float buttonX = CompatManager.GB ? 470f : 415f;
+#endif
             windowObj = new GameObject("calc-window-" + idx, typeof(RectTransform));
             var window = (RectTransform)windowObj.transform;
             window.sizeDelta = new Vector2(buttonX + 85, 640);

@@ -74,7 +74,7 @@ public static class LDB {
     // Reads the game data the way the game has it at start: items, models, recipes, techs and the
     // cargo tables.
     public static void Load(string path) {
-        var d = JsonSerializer.Deserialize<DataFile>(File.ReadAllText(path), new JsonSerializerOptions { IncludeFields = true });
+        var d = JsonSerializer.Deserialize<DataFile>(File.ReadAllText(path), new JsonSerializerOptions { IncludeFields = true, ReadCommentHandling = JsonCommentHandling.Skip });
         items = new ProtoSet<ItemProto>(d.items);
         models = new ProtoSet<ModelProto>(d.models);
         recipes = new ProtoSet<RecipeProto>(d.recipes);
