@@ -1,8 +1,6 @@
 // The plug-in loaded once as BepInEx loads it, then the sample data for each test.
 using System;
 using System.IO;
-using BepInEx;
-using BepInEx.Bootstrap;
 using CalculatorPatch;
 using DSPCalculator;
 using DSPCalculator.Compatibility;
@@ -19,11 +17,8 @@ static class Start {
     public static Plugin Plugin() {
         if (plugin != null) return plugin;
         var host = new GameObject("BepInEx_Manager");
-        Chainloader.PluginInfos[CalculatorPatch.Plugin.Calculator] = new PluginInfo {
-            Metadata = new BepInPlugin(CalculatorPatch.Plugin.Calculator, "DSPCalculator", "1.0.0"),
-            Instance = (BaseUnityPlugin)host.AddComponent(typeof(DSPCalculatorPlugin)) };
-        plugin = host.AddComponent<Plugin>();
-        Chainloader.PluginInfos[CalculatorPatch.Plugin.Guid] = new PluginInfo { Metadata = new BepInPlugin(CalculatorPatch.Plugin.Guid, "BUG_CalculatorPatch", "1.0.4"), Instance = plugin };
+        Program.Load(host, typeof(DSPCalculatorPlugin));
+        plugin = (Plugin)Program.Load(host, typeof(Plugin));
         return plugin;
     }
 

@@ -270,11 +270,12 @@ namespace DSPCalculator.UI {
         // A cell of the side grid for one item: its raw supply, its surplus, or what it gets.
         public UIItemNodeSimple(ItemNode node, bool isResource, UICalcWindow window, bool isByProduct, bool removable) : this("", window) {
             itemNode = node;
-            Image icon = obj.transform.Find("icon").GetComponent<Image>();
-            icon.sprite = LDB.items.Select(node.itemId)?.iconSprite;
-            obj.transform.Find("icon").GetComponent<UIButton>().tips.itemId = node.itemId;
+            Transform icon = obj.transform.Find("icon");
+            icon.GetComponent<Image>().sprite = LDB.items.Select(node.itemId)?.iconSprite;
+            UIButton button = icon.GetComponent<UIButton>();
+            button.tips.itemId = node.itemId;
             outputText.text = Utils.KMG(isResource ? node.speedFromOre : isByProduct ? node.satisfiedSpeed - node.needSpeed : node.satisfiedSpeed);
-            if (removable) obj.transform.Find("icon").GetComponent<UIButton>().onRightClick += i => RemoveThisFromRawOre();
+            if (removable) button.onRightClick += i => RemoveThisFromRawOre();
         }
 
         // A text-only cell.
