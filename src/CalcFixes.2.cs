@@ -611,9 +611,10 @@ public static class CalcFixes
             // Only items with by-product recipes can have more than one source.
             if (node.byProductRecipes.Count == 0) continue;
             var sources = new List<RecipeInfo>();
-            // The main recipe counts as a source only if it runs above 0.001.
+            // The main recipe counts as a source only if it runs above 0.001, and only once even
+            // when it is also listed among the by-product recipes.
             if (node.mainRecipe != null && node.mainRecipe.count > 0.001) sources.Add(node.mainRecipe);
-            foreach (RecipeInfo recipe in node.byProductRecipes) sources.Add(recipe);
+            foreach (RecipeInfo recipe in node.byProductRecipes) if (recipe != node.mainRecipe) sources.Add(recipe);
             bool fromRaw = node.speedFromOre > 0.001;
             // Raw supply counts as one extra source, and at least two sources are needed.
             if (sources.Count + (fromRaw ? 1 : 0) < 2) continue;

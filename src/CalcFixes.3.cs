@@ -365,7 +365,7 @@ public static class CalcFixes
             List<RecipeInfo> sources = new List<RecipeInfo>();
             // The main recipe counts as a source only when more than 0.001 machines run it.
             if (n.mainRecipe != null && n.mainRecipe.count > 1e-3) sources.Add(n.mainRecipe);
-            foreach (RecipeInfo r in n.byProductRecipes) sources.Add(r);
+            foreach (RecipeInfo r in n.byProductRecipes) if (r != n.mainRecipe) sources.Add(r);
             bool ore = n.speedFromOre > 1e-3;
             // Items with only one source are left out.
             if (sources.Count + (ore ? 1 : 0) < 2) continue;
