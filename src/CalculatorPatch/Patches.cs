@@ -143,13 +143,13 @@ namespace CalculatorPatch
 
         // Whether the ore enrichment and trash station mods are present.
         internal static bool Enrichment =>
-            EnrichmentOverride ?? SafeLoaded("bug.dsp.oreenrichment");
+            EnrichmentOverride ?? SafeLoaded(Plugin.OreEnrichment);
         /// <summary>
         /// Both properties are evaluated on every read, so an override set later takes effect at
         /// the next check.
         /// </summary>
         internal static bool ReclamationLoaded =>
-            ReclamationOverride ?? SafeLoaded("bug.dsp.trashstation");
+            ReclamationOverride ?? SafeLoaded(Plugin.Reclamation);
 
         // Probing the plugin registry may throw, that counts as not loaded
         static bool SafeLoaded(string guid)

@@ -13,11 +13,11 @@ using crecheng.DSPModSave;
 using HarmonyLib;
 
 namespace CalculatorPatch {
-    [BepInPlugin("bug.dsp.calculatorpatch", "BUG_CalculatorPatch", "1.0.4")]
-    [BepInDependency("com.GniMaerd.DSPCalculator", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInPlugin(Guid, "BUG_CalculatorPatch", "1.0.4")]
+    [BepInDependency(Calculator, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("crecheng.DSPModSave", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("bug.dsp.oreenrichment", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("bug.dsp.trashstation", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(OreEnrichment, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(Reclamation, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin, IModCanSave {
         public const string Guid = "bug.dsp.calculatorpatch";
         public const string Calculator = "com.GniMaerd.DSPCalculator";
@@ -34,7 +34,7 @@ namespace CalculatorPatch {
                 Log.LogInfo("DSPCalculator already contains these fixes, nothing patched");
                 return;
             }
-            string version = Chainloader.PluginInfos.TryGetValue(Calculator, out var ci) ? ci.Metadata.Version.ToString() : "?";
+            string version = Chainloader.PluginInfos.TryGetValue(Calculator, out var info) ? info.Metadata.Version.ToString() : "?";
             var h = new Harmony(Guid);
             try {
                 // Set before PatchAll so the patches can read them.
