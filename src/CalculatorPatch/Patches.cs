@@ -220,12 +220,12 @@ namespace CalculatorPatch
                 // normal recipes, because the alternatives then fill the rest. Example: [N1, A,
                 // N2] gives normal [N1, N2]; entry 1 is A rather than N2, so the list is rewritten
                 // to [N1, N2, A] and moved becomes 1. [N1, N2, A] passes the check and is skipped.
-                bool order = true;
+                bool arranged = true;
                 for (int i = 0; i < normal.Count; i++)
                 {
-                    order &= item.recipes[i] == normal[i];
+                    arranged &= item.recipes[i] == normal[i];
                 }
-                if (order) continue;
+                if (arranged) continue;
                 item.recipes.Clear();
                 item.recipes.AddRange(normal);
                 item.recipes.AddRange(alts);
@@ -440,13 +440,13 @@ namespace CalculatorPatch
             // apart.
             List<CodeInstruction> code = new List<CodeInstruction>(instructions);
             FieldInfo gb = AccessTools.Field(typeof(CompatManager), "GB");
-            int className = code.FindIndex(c => c.opcode == OpCodes.Ldc_R4
+            int placement = code.FindIndex(c => c.opcode == OpCodes.Ldc_R4
                 && c.operand is float f && f == 415);
             // the nearest read of the GB flag above the 415 placement
             int gbRead = -1;
-            for (int i = className; i >= 0 && gbRead < 0; i--)
+            for (int i = placement; i >= 0 && gbRead < 0; i--)
                 if (code[i].opcode == OpCodes.Ldsfld && Equals(code[i].operand, gb)) gbRead = i;
-            if (className < 0 || gbRead < 0 || className - gbRead > 12)
+            if (placement < 0 || gbRead < 0 || placement - gbRead > 12)
                 throw new InvalidOperationException("interstellar assembly button placement not found");
             // that read becomes a constant false
             code[gbRead] = new CodeInstruction(OpCodes.Ldc_I4_0).WithLabels(code[gbRead].labels);
@@ -486,21 +486,21 @@ namespace CalculatorPatch
             // greater-than compare. Only the field load is swapped for CalcFixes.ListedNeed, which
             // takes the same ItemNode off the stack, so the compare uses its value instead.
             // Exactly two such checks must be found.
-            List<CodeInstruction> c = new List<CodeInstruction>(instructions);
+            List<CodeInstruction> code = new List<CodeInstruction>(instructions);
             FieldInfo field = AccessTools.Field(typeof(ItemNode), nameof(ItemNode.needSpeed));
             int changed = 0;
-            for (int i = 0; i + 2 < c.Count; i++)
-                if (c[i].opcode == OpCodes.Ldfld && Equals(c[i].operand, field)
-                    && c[i + 1].opcode == OpCodes.Ldc_R8 && c[i + 1].operand is double d && d > 0
-                    && c[i + 2].opcode == OpCodes.Cgt)
+            for (int i = 0; i + 2 < code.Count; i++)
+                if (code[i].opcode == OpCodes.Ldfld && Equals(code[i].operand, field)
+                    && code[i + 1].opcode == OpCodes.Ldc_R8 && code[i + 1].operand is double d && d > 0
+                    && code[i + 2].opcode == OpCodes.Cgt)
                 {
-                    c[i] = new CodeInstruction(OpCodes.Call,
-                        AccessTools.Method(typeof(CalcFixes), nameof(CalcFixes.ListedNeed))).WithLabels(c[i].labels);
+                    code[i] = new CodeInstruction(OpCodes.Call,
+                        AccessTools.Method(typeof(CalcFixes), nameof(CalcFixes.ListedNeed))).WithLabels(code[i].labels);
                     changed++;
                 }
             if (changed != 2) throw new InvalidOperationException(
                 "product list demand checks: " + changed + " instead of 2");
-            return c;
+            return code;
         }
 
         [HarmonyPostfix]
