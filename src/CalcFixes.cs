@@ -591,11 +591,11 @@ public static class CalcFixes {
             mi.sprite = mark;
             mi.raycastTarget = false;
         }
-        var txt = (UIButton)cardIcon.GetComponent(typeof(UIButton));
-        txt.tips.itemId = 0;
-        txt.tips.tipTitle = title;
-        txt.tips.tipText = text;
-        txt.tips.width = 220;
+        var button = (UIButton)cardIcon.GetComponent(typeof(UIButton));
+        button.tips.itemId = 0;
+        button.tips.tipTitle = title;
+        button.tips.tipText = text;
+        button.tips.width = 220;
         w.uiSideItemNodes.Add(card);
     }
 
@@ -635,7 +635,7 @@ public static class CalcFixes {
                 // A recipe card shows the recipe's icon and the speed at which that recipe gives
                 // the listed item, with the tooltip telling main product from by-product.
                 AddSourceCard(w, nr.products.Length > 0 ? nr.products[0] : n.itemId, nr.oriProto.iconSprite,
-                    ri.GetOutputSpeedByItemId(n.itemId), ((Proto)nr.oriProto).name,
+                    ri.GetOutputSpeedByItemId(n.itemId), nr.oriProto.name,
                     wanted + " from this recipe" + (ri == n.mainRecipe ? " (main product)" : " (by-product)"));
             }
             if (raw) {
@@ -815,7 +815,7 @@ public static class CalcFixes {
             if (r.oriProto != null && RecipeUpdates.ContextDependent(r.oriProto))
                 haveNamedFamily = true;
             else if (enrichment && CalculatorPatch.Patches.IsEnrichmentRecipe(r.ID)
-                     || reclamation && r.type == 97)
+                     || reclamation && r.type == CalculatorPatch.Patches.ReclamationType)
                 haveAlternativeFamily = true;
             else haveOrdinary = true;
         }
@@ -828,7 +828,7 @@ public static class CalcFixes {
         foreach (NormalizedRecipe r in item.recipes) {
             if (r.oriProto != null && RecipeUpdates.ContextDependent(r.oriProto)) continue;
             if (familyFree && (enrichment && CalculatorPatch.Patches.IsEnrichmentRecipe(r.ID)
-                               || reclamation && r.type == 97)) continue;
+                               || reclamation && r.type == CalculatorPatch.Patches.ReclamationType)) continue;
             outputs.Add(r);
         }
         return outputs;
