@@ -21,8 +21,8 @@ public static class RecipeUpdates
     /// both uses check for that.
     /// </summary>
     static readonly FieldInfo PowerFactor = typeof(RecipeProto).GetField("PowerFactor");
-    public static int PickerColumns() { return !CompatManager.GB ? 14 : 17; }
-    public static int PickerRows() { return !CompatManager.GB ? 8 : 7; }
+    public static int PickerColumns() { return CompatManager.GB ? 17 : 14; }
+    public static int PickerRows() { return CompatManager.GB ? 7 : 8; }
     public static int ProliferatorCount() { return CalcDB.proliferatorItemIds.Count; }
 
     /// <summary>
@@ -61,11 +61,11 @@ public static class RecipeUpdates
             if (!CalcDB.assemblerDict.TryGetValue(item.ID, out a)) { a = new AssemblerData(item, desc); CalcDB.assemblerDict[item.ID] = a; }
             // Fractionator throughput is bounded by belt speed and stack size.
             if (desc.isFractionator) a.speed = CalcDB.maxBeltItemSpeedPreSec * CalcDB.maxStackSize;
-            List<AssemblerData> l;
+            List<AssemblerData> group;
             // Groups machines by recipe type, keyed by the integer value that each recipe's Type
             // is matched against below.
-            if (!localTypes.TryGetValue(type, out l)) localTypes[type] = l = new List<AssemblerData>();
-            l.Add(a);
+            if (!localTypes.TryGetValue(type, out group)) localTypes[type] = group = new List<AssemblerData>();
+            group.Add(a);
         }
 
         foreach (RecipeProto r in LDB.recipes.dataArray) {
@@ -77,11 +77,11 @@ public static class RecipeUpdates
             var nr = new NormalizedRecipe(r);
             CalcDB.recipeDict[r.ID] = nr;
             int type = (int)r.Type;
-            List<AssemblerData> l;
-            if (!CalcDB.assemblerListByType.TryGetValue(type, out l)) CalcDB.assemblerListByType[type] = l = new List<AssemblerData>();
+            List<AssemblerData> machines;
+            if (!CalcDB.assemblerListByType.TryGetValue(type, out machines)) CalcDB.assemblerListByType[type] = machines = new List<AssemblerData>();
             List<AssemblerData> local;
             // Machines are appended only if the list does not already contain them.
-            if (localTypes.TryGetValue(type, out local)) foreach (AssemblerData a in local) if (!l.Contains(a)) l.Add(a);
+            if (localTypes.TryGetValue(type, out local)) foreach (AssemblerData a in local) if (!machines.Contains(a)) machines.Add(a);
             // Outputs of context-dependent recipes default to raw materials.
             if (ContextDependent(r)) foreach (int product in nr.products) { ItemData item; if (CalcDB.itemDict.TryGetValue(product, out item)) item.defaultAsOre = true; }
         }
@@ -101,8 +101,7 @@ public static class RecipeUpdates
         // These calls run even when the selection is then rejected.
         CalcFixes.SyncRecipeTimes();
         if (tree.userPreference.useLinearSolver) CalcFixes.ClearAutoRaw(tree.userPreference); else CalcFixes.BreakForcedLoops(tree);
-        foreach (var kv in tree.userPreference.itemConfigs) {
-            ItemConfig cfg = kv.Value;
+        foreach (ItemConfig cfg in tree.userPreference.itemConfigs.Values) {
             NormalizedRecipe r;
             // An item forced not to be raw, with an explicitly chosen context-dependent recipe.
             if (!cfg.consideredAsOre && cfg.forceNotOre && cfg.recipeID > 0 && CalcDB.recipeDict.TryGetValue(cfg.recipeID, out r) && ContextDependent(r.oriProto)) {
@@ -110,8 +109,8 @@ public static class RecipeUpdates
                 return false;
             }
         }
-        foreach (var kv in tree.userPreference.itemConfigs) {
-            ItemConfig cfg = kv.Value; ItemData item;
+        foreach (ItemConfig cfg in tree.userPreference.itemConfigs.Values) {
+            ItemData item;
             // With no recipe chosen, the item's first recipe would be used, so the selection is
             // rejected if that recipe is context-dependent.
             if (!cfg.consideredAsOre && cfg.forceNotOre && cfg.recipeID <= 0 && CalcDB.itemDict.TryGetValue(cfg.ID, out item) && item.recipes.Count != 0 &&
@@ -149,9 +148,8 @@ public static class RecipeUpdates
         // Non-fractionation recipes pass through unchanged. Example: 4 with an input count of 2
         // gives 2.
         if (recipe.recipeNorm.type != NormalizedRecipe.factionateType) return existing;
-        RecipeProto r = recipe.recipeNorm.oriProto;
         // Scale by the recipe's real input count.
-        return existing / r.ItemCounts[0];
+        return existing / recipe.recipeNorm.oriProto.ItemCounts[0];
     }
     /// <summary>
     /// Semicolons keep each array inside one CSV field; an empty array gives an empty string.
