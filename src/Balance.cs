@@ -40,10 +40,10 @@ public static class Balance
 
         // Raw-ore nodes each get a unit-cost supply column, so any demand a recipe can't meet is
         // costed as ore.
-        List<int> oreColumns = new List<int>();
+        List<int> oreRows = new List<int>();
         for (int i = 0; i < numNodes; i++)
-            if (nodes[i].IsOre(tree.userPreference)) oreColumns.Add(i);
-        int numVars = numRecipes + oreColumns.Count;
+            if (nodes[i].IsOre(tree.userPreference)) oreRows.Add(i);
+        int numVars = numRecipes + oreRows.Count;
 
         // A[node][recipe] = net change to node.itemId when the recipe runs at count 1.
         double[,] A = new double[numNodes, numVars];
@@ -61,7 +61,7 @@ public static class Balance
                 {
                     int ni;
                     if (nodeIndexByItemId.TryGetValue(outputId, out ni))
-                        A[ni, r] += ri.GetOutputSpeedByChangedCount((int)outputId, 1.0);
+                        A[ni, r] += ri.GetOutputSpeedByChangedCount(outputId, 1.0);
                 }
                 foreach (int inputId in ri.resourceIndices.Keys)
                 {
@@ -69,7 +69,7 @@ public static class Balance
                     // An input with no node abandons the solve, so the write-back below can index
                     // inputs directly.
                     if (!nodeIndexByItemId.TryGetValue(inputId, out ni)) return false;
-                    double consume = ri.GetInputSpeedByChangedCount((int)inputId, 1.0);
+                    double consume = ri.GetInputSpeedByChangedCount(inputId, 1.0);
                     A[ni, r] -= consume;
                     // Consumption at current counts, subtracted from needSpeed below so only
                     // demand from outside the recipes becomes a target.
@@ -77,8 +77,8 @@ public static class Balance
                 }
             }
 
-            for (int c = 0; c < oreColumns.Count; c++)
-                A[oreColumns[c], numRecipes + c] = 1.0;
+            for (int c = 0; c < oreRows.Count; c++)
+                A[oreRows[c], numRecipes + c] = 1.0;
 
             double[] targets = new double[numNodes];
             if (tree.targets != null && tree.targets.Count > 0)
@@ -98,11 +98,11 @@ public static class Balance
 
             double[] cost = new double[numVars];
             for (int r = 0; r < numRecipes; r++) cost[r] = TieBreak;
-            for (int c = 0; c < oreColumns.Count; c++) cost[numRecipes + c] = 1.0;
+            for (int c = 0; c < oreRows.Count; c++) cost[numRecipes + c] = 1.0;
 
             double gameCost = 0;
             // Ore drawn plus tie-break on current counts, in the same units as cand.
-            foreach (int col in oreColumns) gameCost += nodes[col].speedFromOre;
+            foreach (int row in oreRows) gameCost += nodes[row].speedFromOre;
             for (int r = 0; r < numRecipes; r++) gameCost += TieBreak * recipes[r].count;
 
             double[] counts = Simplex.Minimize(A, targets, cost);
@@ -150,18 +150,18 @@ public static class Balance
                 {
                     int ni;
                     if (nodeIndexByItemId.TryGetValue(outputId, out ni))
-                        nodes[ni].satisfiedSpeed += ri.GetOutputSpeedByChangedCount((int)outputId, counts[r]);
+                        nodes[ni].satisfiedSpeed += ri.GetOutputSpeedByChangedCount(outputId, counts[r]);
                 }
                 foreach (int inputId in ri.resourceIndices.Keys)
-                    nodes[nodeIndexByItemId[inputId]].needSpeed += ri.GetInputSpeedByChangedCount((int)inputId, counts[r]);
+                    nodes[nodeIndexByItemId[inputId]].needSpeed += ri.GetInputSpeedByChangedCount(inputId, counts[r]);
             }
-            foreach (int col in oreColumns)
+            foreach (int row in oreRows)
             {
-                ItemNode np = nodes[col];
+                ItemNode node = nodes[row];
                 // Ore covers whatever recipes leave unmet: need 12 with 5 produced draws 7 from
                 // ore.
-                np.speedFromOre = Math.Max(0, np.needSpeed - np.satisfiedSpeed);
-                np.satisfiedSpeed += np.speedFromOre;
+                node.speedFromOre = Math.Max(0, node.needSpeed - node.satisfiedSpeed);
+                node.satisfiedSpeed += node.speedFromOre;
             }
             Improved++;
             return true;
