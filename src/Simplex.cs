@@ -19,14 +19,14 @@ public static class Simplex
         var t = new double[m, cols + 1];                 // tableau, last column = rhs
         var basis = new int[m];
 
-        for (int p = 0; p < m; p++)
+        for (int i = 0; i < m; i++)
         {
-            for (int y = 0; y < n; y++) t[p, y] = A[p, y];
-            t[p, n + p] = -1;
-            t[p, n + m + p] = 1;
-            t[p, cols] = b[p];
+            for (int j = 0; j < n; j++) t[i, j] = A[i, j];
+            t[i, n + i] = -1;
+            t[i, n + m + i] = 1;
+            t[i, cols] = b[i];
             // Artificials as the starting basis need every b entry non-negative.
-            basis[p] = n + m + p;
+            basis[i] = n + m + i;
         }
 
         // Phase 1: minimize the sum of the artificials.
